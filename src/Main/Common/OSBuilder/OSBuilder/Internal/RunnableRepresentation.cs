@@ -1,0 +1,283 @@
+using System.Collections.Generic;
+
+using torneTec.SystemDesk.Entities.CompuMethods;
+using torneTec.SystemDesk.Entities.EcuConfigurations;
+using torneTec.SystemDesk.Entities.EntityFoundation.Core;
+using torneTec.SystemDesk.Entities.EntityFoundation.Core.Schema;
+using torneTec.SystemDesk.Entities.EntityFoundation.CustomAttributes;
+using torneTec.SystemDesk.Entities.LinkFoundation;
+using torneTec.SystemDesk.Entities.LinkFoundation.Schema;
+using torneTec.SystemDesk.Entities.SoftwareSystems;
+using torneTec.SystemDesk.Entities.SoftwareSystems.ComponentModes;
+using torneTec.SystemDesk.Entities.SoftwareSystems.Constraints;
+using torneTec.SystemDesk.Entities.SoftwareSystems.EcuMapping;
+using torneTec.SystemDesk.Entities.SoftwareSystems.Interaction;
+using torneTec.SystemDesk.Entities.SoftwareSystems.InternalBehaviour;
+using torneTec.SystemDesk.Entities.SoftwareSystems.SoftwareComponent;
+using torneTec.SystemDesk.Entities.SoftwareSystems.Types;
+using torneTec.SystemDesk.Entities.SoftwareSystems.Meta.Algorithm;
+using torneTec.SystemDesk.Entities.SoftwareSystems.Meta.Application;
+using torneTec.SystemDesk.Entities.TypeSystem;
+using torneTec.SystemDesk.Entities.TypeSystem.ImplementationDataTypes;
+
+using torneTec.SystemDesk.EntityFoundationServices.DataAccessServices.Constraints;
+using torneTec.SystemDesk.EntityFoundationServices.EntityApi;
+using torneTec.SystemDesk.EntityFoundationServices.EntityApi.Constraints;
+using torneTec.SystemDesk.EntityFoundationServices.EntityApi.Schema;
+using torneTec.SystemDesk.EntityFoundationServices.EntityCreation;
+using torneTec.SystemDesk.EntityFoundationServices.EntityCreation.Constraints;
+using torneTec.SystemDesk.EntityFoundationServices.EntityPath;
+using torneTec.SystemDesk.EntityFoundationServices.EntityReadWrite;
+using torneTec.SystemDesk.EntityFoundationServices.EntityReadWrite.Constraints;
+using torneTec.SystemDesk.EntityFoundationServices.EntityUtility;
+
+using torneTec.SystemDesk.Integration.InteractionMatrix;
+using torneTec.SystemDesk.Integration.SoftwareSystems.Editing;
+
+using torneTec.SystemDesk.Plugins;
+
+namespace torneTec.SystemDesk.Components.OSBuilder.Internal
+{
+    public class RunnableRepresentation : IRunnableRepresentation
+    {
+        private AtomicSoftwareComponentValue component;
+        private InternalBehaviourEntityValue behaviour;
+        private RunnableValue runnableValue;
+
+        private LinkedList<IDataAccessConnection> implicitReads;
+        private LinkedList<IDataAccessConnection> implicitWrites;
+        private LinkedList<IDataAccessConnection> explicitReads;
+        private LinkedList<IDataAccessConnection> explicitWrites;
+        private LinkedList<IOperationAccessConnection> accessedServers;
+        private LinkedList<IOperationAccessConnection> accessedByClients;
+
+        private LinkedList<IInterRunnableConnection> constraints;
+
+        private double cycleTime;
+        private bool isTimeTriggered;
+        private bool assignToTask;
+        private bool hasOperationInvoked;
+        private bool? synchronousAccess;
+
+        public RunnableRepresentation(AtomicSoftwareComponentValue owningSwc, InternalBehaviourEntityValue owningInternalBehaviour, RunnableValue representedRunnable)
+        {
+            this.component = owningSwc;
+            this.behaviour = owningInternalBehaviour;
+
+            this.runnableValue = representedRunnable;
+            this.implicitReads = new LinkedList<IDataAccessConnection>();
+            this.implicitWrites = new LinkedList<IDataAccessConnection>();
+            this.explicitReads = new LinkedList<IDataAccessConnection>();
+            this.explicitWrites = new LinkedList<IDataAccessConnection>();
+            this.accessedServers = new LinkedList<IOperationAccessConnection>();
+            this.accessedByClients = new LinkedList<IOperationAccessConnection>();
+            constraints = new LinkedList<IInterRunnableConnection>();
+
+            this.cycleTime = 0;
+            this.isTimeTriggered = false;
+            this.assignToTask = true;
+            this.hasOperationInvoked = false;
+        }
+
+        public AtomicSoftwareComponentValue AtomicSoftwareComponent
+        {
+            get
+            {
+                return this.component;
+            }
+            set
+            {
+                this.component = value;
+            }
+        }
+
+        public InternalBehaviourEntityValue InternalBehaviourValue
+        {
+            get
+            {
+                return this.behaviour;
+            }
+            set
+            {
+                this.behaviour = value;
+            }
+        }
+
+        public RunnableValue RunnableValue
+        {
+            get
+            {
+                return this.runnableValue;
+            }
+        }
+
+        public LinkedList<IDataAccessConnection> ImplicitReads
+        {
+            get
+            {
+                return this.implicitReads;
+            }
+            set
+            {
+                this.implicitReads = value;
+            }
+        }
+
+        public LinkedList<IDataAccessConnection> ImplicitWrites
+        {
+            get
+            {
+                return this.implicitWrites;
+            }
+            set
+            {
+                this.implicitWrites = value;
+            }
+        }
+
+        public LinkedList<IDataAccessConnection> ExplicitReads
+        {
+            get
+            {
+                return this.explicitReads;
+            }
+            set
+            {
+                this.explicitReads = value;
+            }
+        }
+
+        public LinkedList<IDataAccessConnection> ExplicitWrites
+        {
+            get
+            {
+                return this.explicitWrites;
+            }
+            set
+            {
+                this.explicitWrites = value;
+            }
+        }
+
+        public LinkedList<IOperationAccessConnection> AccessedServers
+        {
+            get
+            {
+                return this.accessedServers;
+            }
+            set
+            {
+                this.accessedServers = value;
+            }
+        }
+
+        public LinkedList<IOperationAccessConnection> AccessedByClients
+        {
+            get
+            {
+                return this.accessedByClients;
+            }
+            set
+            {
+                this.accessedByClients = value;
+            }
+        }
+
+        public double CycleTime
+        {
+            get
+            {
+                return this.cycleTime;
+            }
+            set
+            {
+                this.cycleTime = value;
+            }
+        }
+
+        public LinkedList<IInterRunnableConnection> Constraints
+        {
+            get
+            {
+                return constraints;
+            }
+            set
+            {
+                this.constraints = value;
+            }
+        }
+
+        public bool TimeTriggered
+        {
+            set
+            {
+                this.isTimeTriggered = value;
+            }
+            get
+            {
+                return this.isTimeTriggered;
+            }
+        }
+
+        public bool AssignToTask
+        {
+            set
+            {
+                this.assignToTask = value;
+            }
+            get
+            {
+                return this.assignToTask;
+            }
+        }
+
+        public bool OperationInvoked
+        {
+            set
+            {
+                this.hasOperationInvoked = value;
+            }
+            get
+            {
+                return this.hasOperationInvoked;
+            }
+        }
+
+        public bool SynchronousServer
+        {            
+            get
+            {
+                if (!synchronousAccess.HasValue)
+                {
+                    return false;
+                }
+
+                return synchronousAccess.Value;
+            }            
+            set
+            {
+                if (hasOperationInvoked)
+                {
+                    if (!synchronousAccess.HasValue)
+                    {
+                        synchronousAccess = value;
+                    }
+                    else
+                    {
+                        if ((bool)synchronousAccess && !value)
+                        {
+                            synchronousAccess = value;
+                        }
+                        else if (!(bool)synchronousAccess)
+                        {
+                            if (value == true)
+                            {
+                                synchronousAccess = false;
+                            }
+                        }
+                    }
+                }
+            }
+        }
+    }
+}
