@@ -15,7 +15,6 @@ using torneTec.SystemDesk.Components.OSBuilder.Rte.AUTOSAR_3_1_2;
 using torneTec.SystemDesk.Core;
 using torneTec.SystemDesk.Entities.EcuConfigurations;
 using torneTec.SystemDesk.Entities.EcuConfigurations.Core;
-using torneTec.SystemDesk.Entities.EcuConfigurations.Factories;
 using torneTec.SystemDesk.Entities.SoftwareSystems.InternalBehaviour;
 using torneTec.SystemDesk.Entities.SoftwareSystems.SoftwareComponent;
 using torneTec.SystemDesk.Libraries.EcuConfigurationServices.WrapperEntityImportExport;

@@ -118,6 +118,13 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
     }
 
     /// <summary>
+    /// Represents a client/server access of an operation. Extends the <see cref="IInterRunnableConnection"/>.
+    /// </summary>
+    public interface IOperationAccessConnection : IInterRunnableConnection
+    {
+    }
+
+    /// <summary>
     /// Represents a runnable in the graph.
     /// </summary>
     public interface IRunnableRepresentation

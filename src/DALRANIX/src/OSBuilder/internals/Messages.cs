@@ -2,7 +2,6 @@ using torneTec.SystemDesk.Core;
 using torneTec.SystemDesk.Entities.EcuConfigurations;
 using torneTec.SystemDesk.Entities.SoftwareSystems.InternalBehaviour;
 using torneTec.SystemDesk.Entities.SoftwareSystems.InterfaceElements;
-using torneTec.SystemDesk.Entities.SoftwareSystems.Methods;
 using torneTec.SystemDesk.Entities.SoftwareSystems.SoftwareComponent;
 
 namespace torneTec.SystemDesk.Components.OSBuilder.Messages

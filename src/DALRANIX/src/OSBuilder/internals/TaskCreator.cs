@@ -5,7 +5,6 @@ using torneTec.SystemDesk.Entities;
 using torneTec.SystemDesk.Entities.EcuConfigurations;
 using torneTec.SystemDesk.Entities.SoftwareSystems.InternalBehaviour;
 using torneTec.SystemDesk.Entities.SoftwareSystems.InterfaceElements;
-using torneTec.SystemDesk.Entities.SoftwareSystems.Methods;
 using torneTec.SystemDesk.Core;
 using torneTec.SystemDesk.Components.OSBuilder.Exceptions;
 using torneTec.SystemDesk.Components.OSBuilder.Messages;

@@ -8,7 +8,6 @@ using torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin;
 using torneTec.SystemDesk.Components.OSBuilder.Os.AUTOSAR_2_1_4;
 using torneTec.SystemDesk.Components.OSBuilder.Os.AUTOSAR_3_0_2;
 using torneTec.SystemDesk.Components.OSBuilder.Rte.AUTOSAR_3_1_2;
-using torneTec.SystemDesk.Entities.EcuConfigurations.Context;
 using torneTec.SystemDesk.Entities.SoftwareSystems.InternalBehaviour;
 using torneTec.SystemDesk.Entities.SoftwareSystems.SoftwareComponent;
 using torneTec.CmnEcuConfigBaseServices;

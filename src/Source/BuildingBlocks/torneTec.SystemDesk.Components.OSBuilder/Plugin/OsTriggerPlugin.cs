@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using torneTec.CmnEcuConfigBaseServices;
 using torneTec.CmnEcuConfigBaseServices.Messages;
 using Ar21Os = torneTec.SystemDesk.Components.OSBuilder.Os.AUTOSAR_2_1_4.IOs;

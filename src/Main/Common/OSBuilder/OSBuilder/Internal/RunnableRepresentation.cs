@@ -1,40 +1,11 @@
 using System.Collections.Generic;
 
-using torneTec.SystemDesk.Entities.CompuMethods;
 using torneTec.SystemDesk.Entities.EcuConfigurations;
 using torneTec.SystemDesk.Entities.EntityFoundation.Core;
-using torneTec.SystemDesk.Entities.EntityFoundation.Core.Schema;
 using torneTec.SystemDesk.Entities.EntityFoundation.CustomAttributes;
-using torneTec.SystemDesk.Entities.LinkFoundation;
-using torneTec.SystemDesk.Entities.LinkFoundation.Schema;
 using torneTec.SystemDesk.Entities.SoftwareSystems;
-using torneTec.SystemDesk.Entities.SoftwareSystems.ComponentModes;
-using torneTec.SystemDesk.Entities.SoftwareSystems.Constraints;
-using torneTec.SystemDesk.Entities.SoftwareSystems.EcuMapping;
-using torneTec.SystemDesk.Entities.SoftwareSystems.Interaction;
 using torneTec.SystemDesk.Entities.SoftwareSystems.InternalBehaviour;
 using torneTec.SystemDesk.Entities.SoftwareSystems.SoftwareComponent;
-using torneTec.SystemDesk.Entities.SoftwareSystems.Types;
-using torneTec.SystemDesk.Entities.SoftwareSystems.Meta.Algorithm;
-using torneTec.SystemDesk.Entities.SoftwareSystems.Meta.Application;
-using torneTec.SystemDesk.Entities.TypeSystem;
-using torneTec.SystemDesk.Entities.TypeSystem.ImplementationDataTypes;
-
-using torneTec.SystemDesk.EntityFoundationServices.DataAccessServices.Constraints;
-using torneTec.SystemDesk.EntityFoundationServices.EntityApi;
-using torneTec.SystemDesk.EntityFoundationServices.EntityApi.Constraints;
-using torneTec.SystemDesk.EntityFoundationServices.EntityApi.Schema;
-using torneTec.SystemDesk.EntityFoundationServices.EntityCreation;
-using torneTec.SystemDesk.EntityFoundationServices.EntityCreation.Constraints;
-using torneTec.SystemDesk.EntityFoundationServices.EntityPath;
-using torneTec.SystemDesk.EntityFoundationServices.EntityReadWrite;
-using torneTec.SystemDesk.EntityFoundationServices.EntityReadWrite.Constraints;
-using torneTec.SystemDesk.EntityFoundationServices.EntityUtility;
-
-using torneTec.SystemDesk.Integration.InteractionMatrix;
-using torneTec.SystemDesk.Integration.SoftwareSystems.Editing;
-
-using torneTec.SystemDesk.Plugins;
 
 namespace torneTec.SystemDesk.Components.OSBuilder.Internal
 {

@@ -5,8 +5,6 @@ using torneTec.SystemDesk.Components.OSBuilder.Messages;
 using torneTec.SystemDesk.Entities.EntityFoundation.Core;
 using torneTec.SystemDesk.Entities.EntityFoundation.CustomAttributes;
 using torneTec.SystemDesk.Entities.SoftwareSystems.InternalBehaviour;
-using torneTec.SystemDesk.Entities.SoftwareSystems.Interaction;
-using torneTec.SystemDesk.Plugins;
 using torneTec.SystemDesk.Components.OSBuilder.Exceptions;
 
 namespace torneTec.SystemDesk.Components.OSBuilder.Internal

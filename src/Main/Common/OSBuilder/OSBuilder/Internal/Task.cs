@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using torneTec.SystemDesk.Plugins;
 
 namespace torneTec.SystemDesk.Components.OSBuilder.Internal
 {
