@@ -296,6 +296,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                 MessageWrapper.Submit(new PerfomingMappingInfoMessage());
                 Scheduler scheduler = new Scheduler();
                 scheduler.MapRunnables(dependencyGraph, taskManager);
+                scheduler.CreateOrdering(dependencyGraph, taskManager);
 
                 ///////////////////////////////////
                 // OUTPUT GENERATION             //
