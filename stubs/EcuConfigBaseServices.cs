@@ -57,7 +57,7 @@ namespace torneTec.CmnEcuConfigBaseServices
                 case "get_DefinitionReference":
                     return Definition.DefinitionReference;
                 case "get_Containers":
-                    return Values.Values.SelectMany(v => v is ModuleContainer ? new[] { (IContainerHome)v } : (v as IContainerHome)?.Containers ?? Enumerable.Empty<IContainerHome>()).ToList();
+                    return Values.Values.OfType<ContainerCollection>().SelectMany(c => c.Containers).Concat(Values.Values.OfType<ModuleContainer>().Cast<IContainerHome>()).ToList();
             }
 
             string property = method.Name.Substring(4);

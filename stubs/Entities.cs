@@ -226,7 +226,7 @@ namespace torneTec.SystemDesk.Entities.EcuConfigurations
         }
 
         /// <summary>Finds a module configuration or container by its path /module/container/...</summary>
-        public Entity Resolve(string path)
+        internal Entity Resolve(string path)
         {
             string[] names = (path ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries);
             Entity found = Modules.FirstOrDefault(m => names.Length > 0 && m.Name == names[0]);
