@@ -73,8 +73,10 @@ namespace torneTec.SystemDesk.Components
 
         private static string Text(XElement element, string attribute) => (string)element.Attribute(attribute);
 
-        private static string PackagePath(XElement element) =>
-            string.Concat(element.Ancestors("Package").Reverse().Select(p => "/" + Text(p, "name"))) + "/" + Text(element, "name");
+        private static string Package(XElement element) =>
+            string.Concat(element.Ancestors("Package").Reverse().Select(p => "/" + Text(p, "name")));
+
+        private static string PackagePath(XElement element) => Package(element) + "/" + Text(element, "name");
 
         private static PortValue Port(Dictionary<string, ComponentInstanceValue> instances, string instanceAndPort)
         {
@@ -91,7 +93,7 @@ namespace torneTec.SystemDesk.Components
             AtomicSoftwareComponentValue component = new AtomicSoftwareComponentValue
             {
                 Name = Text(element, "name"),
-                Package = string.Concat(element.Ancestors("Package").Reverse().Select(p => "/" + Text(p, "name"))),
+                Package = Package(element),
             };
             foreach (XElement portElement in element.Elements("Port"))
             {
