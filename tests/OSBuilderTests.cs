@@ -49,6 +49,7 @@ namespace OSBuilder.Tests
         {
             MessageForwarder.Messages.Clear();
             MessageForwarder.RemoveContext();
+            System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
         }
 
         [Fact]
@@ -154,13 +155,16 @@ namespace OSBuilder.Tests
         public void ClientTasksArePrioritisedByTheirTimeoutsAndServerTasksKeepTheDefault()
         {
             EcuConfiguration ecu = Load(
-                Runnable("Run_Timeout", Timing(0.01) + """<OperationAccess port="pCalc" operation="Add" type="Synchronous" timeout="0.005" />""")
+                Runnable("Run_Plain", Timing(0.01, "Plain"))
+                + Runnable("Run_Timeout", Timing(0.01) + """<OperationAccess port="pCalc" operation="Add" type="Synchronous" timeout="0.005" />""")
                 + Runnable("Run_NoTimeout", Timing(0.02) + """<OperationAccess port="pCalc" operation="Add" type="Synchronous" />"""),
                 Runnable("Run_Add", """<OperationInvokedEvent name="OI_Add" port="pCalc" operation="Add" />"""));
 
             Assert.True(OsBuilder().GenerateRunnableSchedule(ecu));
 
             Assert.Equal("11", Value(Container(ecu, "Os", "Task_10ms"), "OsTaskPriority"));
+            // the task that Run_Plain created turns FULL when Run_Timeout, which calls an operation, joins it
+            Assert.Equal("FULL", Value(Container(ecu, "Os", "Task_10ms"), "OsTaskSchedule"));
             Assert.Equal("9", Value(Container(ecu, "Os", "Task_20ms"), "OsTaskPriority"));
             Assert.Equal("10", Value(Container(ecu, "Os", "Task0"), "OsTaskPriority"));
             Assert.Equal("FULL", Value(Container(ecu, "Os", "Task0"), "OsTaskSchedule"));
@@ -183,8 +187,8 @@ namespace OSBuilder.Tests
             Assert.True(Position(ecu, "Early") < Position(ecu, "Late"));
             // the cycle between Run_Z and Run_M is cut at the reads of the runnable first by name
             Assert.True(Position(ecu, "M") < Position(ecu, "Z"));
-            // an inter-runnable variable's reader runs before its writer
-            Assert.True(Position(ecu, "Reader") < Position(ecu, "Writer"));
+            // an inter-runnable variable's writer runs before its reader
+            Assert.True(Position(ecu, "Writer") < Position(ecu, "Reader"));
         }
 
         [Fact]
@@ -219,9 +223,10 @@ namespace OSBuilder.Tests
         [InlineData("", "0.01")]
         [InlineData("""<ModuleConfiguration name="Dem" definition="/AUTOSAR/Dem"><Container name="G" definition="DemGeneral"><Parameter definition="DemTaskTime" value="5" /></Container></ModuleConfiguration>""", "0.005")]
         [InlineData("""<ModuleConfiguration name="Com" definition="/AUTOSAR/Com"><Container name="G" definition="ComGeneral"><Parameter definition="ComConfigurationTimeBase" value="0.002" /></Container></ModuleConfiguration>""", "0.002")]
-        [InlineData("""<ModuleConfiguration name="EcuM" definition="/AUTOSAR/EcuM"><Container name="G" definition="EcuMGeneral"><Parameter definition="EcuMMainFunctionPeriod" value="0.0025" /></Container></ModuleConfiguration>""", "0.0025")]
-        public void TickDurationIsTheGcdOfTaskPeriodsAndBswMainFunctionTimes(string bswModule, string tick)
+        [InlineData("""<ModuleConfiguration name="EcuM" definition="/AUTOSAR/EcuM"><Container name="G" definition="EcuMGeneral"><Parameter definition="EcuMMainFunctionPeriod" value="0.0025" /></Container></ModuleConfiguration>""", "0.0025", "de-DE")]
+        public void TickDurationIsTheGcdOfTaskPeriodsAndBswMainFunctionTimes(string bswModule, string tick, string culture = "")
         {
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(culture);
             EcuConfiguration ecu = Load(Runnable("Run_A", Timing(0.01)) + Runnable("Run_B", Timing(0.02, "B")), "", "", bswModule);
 
             Assert.NotNull(ScheduleAndTrigger(ecu));

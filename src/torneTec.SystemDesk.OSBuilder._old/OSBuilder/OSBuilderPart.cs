@@ -125,7 +125,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                 }
 
                 // get the mandatory module configurations
-                ModuleConfiguration osModuleConfiguration = ecuConfiguration.Modules.FirstOrDefault(p => p.DefinitionReference.EndsWith("Os"));
+                ModuleConfiguration osModuleConfiguration = contextEcuConfiguration.Modules.FirstOrDefault(p => p.DefinitionReference.EndsWith("Os"));
                 if (osModuleConfiguration == null)
                 {
                     MessageWrapper.Submit(new PluginNoModuleConfigFoundErrorMessage());
@@ -133,7 +133,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                     return false;
                 }
 
-                ModuleConfiguration rteModuleConfiguration = ecuConfiguration.Modules.FirstOrDefault(p => p.DefinitionReference.EndsWith("Rte"));
+                ModuleConfiguration rteModuleConfiguration = contextEcuConfiguration.Modules.FirstOrDefault(p => p.DefinitionReference.EndsWith("Rte"));
                 if (rteModuleConfiguration == null)
                 {
                     MessageWrapper.Submit(new PluginNoRteModuleConfigFoundErrorMessage());
@@ -141,7 +141,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                     return false;
                 }
 
-                ModuleConfiguration schmConfig = ecuConfiguration.Modules.FirstOrDefault(p => p.DefinitionReference.EndsWith("SchM"));
+                ModuleConfiguration schmConfig = contextEcuConfiguration.Modules.FirstOrDefault(p => p.DefinitionReference.EndsWith("SchM"));
 
                 //////////////////////////////////////////
                 // UPDATE RTE/SCHM CONFIGURATION        //
@@ -385,6 +385,10 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                                 mapping.MappedToTaskRef = taskWrapper.FullPath;
                                 SetRunnableRef(mapping, runnableValue);
                             }
+                        }
+                        else
+                        {
+                            success = false;
                         }
 
                         posInTask++;

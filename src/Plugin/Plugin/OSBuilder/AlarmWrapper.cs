@@ -313,7 +313,10 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
                 childAutostart.OsAlarmAutostartType = torneTec_3_2_1.EnumOsAlarmAutostartType.RELATIVE;
                 childAutostart.OsAlarmAlarmTime = 0;
                 childAutostart.OsAlarmCycleTime = decimal.ToInt64(cycleTimeDecimal);
-                childAutostart.OsAlarmAppModeRef.Add(defaultModeRef);
+                if (!childAutostart.OsAlarmAppModeRef.Contains(defaultModeRef))
+                {
+                    childAutostart.OsAlarmAppModeRef.Add(defaultModeRef);
+                }
             }
             else if (this.arVersion == AutosarVersion.AUTOSAR_21)
             {
@@ -322,7 +325,10 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
                     alarm.OsAlarmAutostart.AddNew("OsAlarmAutostart0");
 
                 childAutostart.OsAlarmCycleTime = decimal.ToDouble(sampleTime);
-                childAutostart.OsAlarmAppModeRef.Add(defaultModeRef);
+                if (!childAutostart.OsAlarmAppModeRef.Contains(defaultModeRef))
+                {
+                    childAutostart.OsAlarmAppModeRef.Add(defaultModeRef);
+                }
                 childAutostart.OsAlarmAlarmTime = 0;
             }
             else if (this.arVersion == AutosarVersion.AUTOSAR_30)
@@ -335,8 +341,14 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
                 childAutostart.OsAlarmAutostartType = AUTOSAR_3_0_2.EnumOsAlarmAutostartType.RELATIVE;
                 childAutostart.OsAlarmAlarmTime = 0;
                 childAutostart.OsAlarmCycleTime = decimal.ToInt64(cycleTimeDecimal);
-                childAutostart.OsAlarmAppModeRef.Add(defaultModeRef);
+                if (!childAutostart.OsAlarmAppModeRef.Contains(defaultModeRef))
+                {
+                    childAutostart.OsAlarmAppModeRef.Add(defaultModeRef);
+                }
             }
+
+            this.cycleTime = null;
+            this.alarmTime = null;
         }
 
         /// <summary>
@@ -411,6 +423,8 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
                     alarm.OsAlarmAction.OsAlarmActivateTask.AddNew("OsAlarmActivateTask0");
                 child.OsAlarmActivateTaskRef = targetedTask;
             }
+
+            this.targetRef = targetedTask;
         }
 
         public override string ToString()

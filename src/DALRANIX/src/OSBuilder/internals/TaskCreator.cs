@@ -89,6 +89,10 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
         taskToRepr[task] = taskObj;
         allTasks.AddLast(taskObj);
         }
+      else if (runnable.RunnableValue.OperationAccess != null && runnable.RunnableValue.OperationAccess.Count > 0)
+        {
+        taskToRepr.First(entry => entry.Value == taskObj).Key.OSTaskSchedule = TaskWrapper.ScheduleType.FULL;
+        }
       }
 
     private void CreateEventTask(OsWrapper osWrapper, IRte rteConfig, IRunnableRepresentation runnable)

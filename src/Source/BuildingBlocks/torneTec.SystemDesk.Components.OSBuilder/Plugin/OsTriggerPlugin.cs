@@ -93,8 +93,9 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
         var trigger = new OsTriggerPlugin(ecuConfig, osConfig, rteConfig);
         completed = trigger.ExecutePlugin();
       }
-      catch
+      catch (Exception exc)
       {
+        MessageWrapper.Submit(new InternalErrorErrorMessage(exc.Message));
         completed = false;
       }
 
@@ -131,7 +132,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
           if (activationTaskRef == null) continue;
           var cycleTime = (double)Reflector.GetProperty(activation, "RteExpectedTickDuration");
           if (!(cycleTime > 0)) continue;
-          taskCycleTimes.Add(activationTaskRef, (decimal)cycleTime);
+          taskCycleTimes[activationTaskRef] = (decimal)cycleTime;
         }
       }
 
@@ -316,7 +317,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
     {
       var parameterValue = GetParameterByDefinitionReference(moduleConfiguration, defRef);
       double doubleValue;
-      if (parameterValue == null || !Double.TryParse(parameterValue.ValueString, out doubleValue))
+      if (parameterValue == null || !Double.TryParse(parameterValue.ValueString, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out doubleValue))
       {
         decimalValue = 0;
         return false;

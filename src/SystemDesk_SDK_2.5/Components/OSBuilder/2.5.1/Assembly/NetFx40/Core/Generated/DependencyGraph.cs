@@ -316,20 +316,20 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                                     && dataAccessWrite.RunnableRepresentation != dataAccessRead.RunnableRepresentation)
                             {
                                 dataAccessConnection = new DataAccessConnection(
-                                    dataAccessRead.RunnableRepresentation,
                                     dataAccessWrite.RunnableRepresentation,
+                                    dataAccessRead.RunnableRepresentation,
                                     ConnectionTypeEnum.InternalConnection);
                                 if (interRunnableInterfaceElement.Key.CommunicationApproach == CommunicationApproachType.Explicit)
                                 {
                                     dataAccessConnection.AccessType = AccessTypeEnum.Explicit;
-                                    dataAccessWrite.RunnableRepresentation.ExplicitReads.AddLast(dataAccessConnection);
-                                    dataAccessRead.RunnableRepresentation.ExplicitWrites.AddLast(dataAccessConnection);
+                                    dataAccessRead.RunnableRepresentation.ExplicitReads.AddLast(dataAccessConnection);
+                                    dataAccessWrite.RunnableRepresentation.ExplicitWrites.AddLast(dataAccessConnection);
                                 }
                                 else
                                 {
                                     dataAccessConnection.AccessType = AccessTypeEnum.Implicit;
-                                    dataAccessWrite.RunnableRepresentation.ImplicitReads.AddLast(dataAccessConnection);
-                                    dataAccessRead.RunnableRepresentation.ImplicitWrites.AddLast(dataAccessConnection);
+                                    dataAccessRead.RunnableRepresentation.ImplicitReads.AddLast(dataAccessConnection);
+                                    dataAccessWrite.RunnableRepresentation.ImplicitWrites.AddLast(dataAccessConnection);
                                 }
 
                                 this.dataAccessConnections.AddLast(dataAccessConnection);
