@@ -94,12 +94,12 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                     LinkedList<IRunnableRepresentation> newPartition = new LinkedList<IRunnableRepresentation>();
                     while (stack.Count != 0)
                     {
-                        IRunnableRepresentation tempAectArrayValue = stack.First.Value;
+                        IRunnableRepresentation tempRunnable = stack.First.Value;
                         stack.RemoveFirst();
-                        newPartition.AddFirst(tempAectArrayValue);
+                        newPartition.AddFirst(tempRunnable);
 
                         // enqueue all readValues for processing
-                        foreach (IDataAccessConnection connection in tempAectArrayValue.ImplicitReads)
+                        foreach (IDataAccessConnection connection in tempRunnable.ImplicitReads)
                         {
                             if ((connection.Active) && (!usedRunnables.ContainsKey(connection.Source)))
                             {
@@ -107,7 +107,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                             }
                         }
 
-                        foreach (IDataAccessConnection connection in tempAectArrayValue.ExplicitReads)
+                        foreach (IDataAccessConnection connection in tempRunnable.ExplicitReads)
                         {
                             if ((connection.Active) && (!usedRunnables.ContainsKey(connection.Source)))
                             {
@@ -116,7 +116,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                         }
 
                         // mark as visited
-                        usedRunnables[tempAectArrayValue] = true;
+                        usedRunnables[tempRunnable] = true;
                     }
 
                     partition.AddFirst(newPartition);
@@ -126,17 +126,17 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
             // find first partition without incoming active connections from outside;
             // if there is none -> return false
             bool isPossibleToDeleteRunnable;
-            IRunnableRepresentation[] np;
+            IRunnableRepresentation[] sortedRunnables;
             bool isPossibleToDelete = false;
-            foreach (LinkedList<IRunnableRepresentation> tempConHelpList in partition)
+            foreach (LinkedList<IRunnableRepresentation> partitionRunnables in partition)
             {
                 // check for deleting
                 isPossibleToDeleteRunnable = false;
-                foreach (IRunnableRepresentation aect in tempConHelpList)
+                foreach (IRunnableRepresentation runnable in partitionRunnables)
                 {
-                    foreach (IDataAccessConnection connection in aect.ExplicitReads)
+                    foreach (IDataAccessConnection connection in runnable.ExplicitReads)
                     {
-                        if ((connection.Active) && (!tempConHelpList.Contains(connection.Source)))
+                        if ((connection.Active) && (!partitionRunnables.Contains(connection.Source)))
                         {
                             isPossibleToDeleteRunnable = true;
                             break;
@@ -148,9 +148,9 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                         break;
                     }
 
-                    foreach (IDataAccessConnection connection in aect.ImplicitReads)
+                    foreach (IDataAccessConnection connection in runnable.ImplicitReads)
                     {
-                        if ((connection.Active) && (!tempConHelpList.Contains(connection.Source)))
+                        if ((connection.Active) && (!partitionRunnables.Contains(connection.Source)))
                         {
                             isPossibleToDeleteRunnable = true;
                             break;
@@ -162,9 +162,9 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                         break;
                     }
 
-                    foreach (IInterRunnableConnection connection in aect.Constraints)
+                    foreach (IInterRunnableConnection connection in runnable.Constraints)
                     {
-                        if ((connection.Active) && (connection.Target == aect) && (!tempConHelpList.Contains(connection.Source)))
+                        if ((connection.Active) && (connection.Target == runnable) && (!partitionRunnables.Contains(connection.Source)))
                         {
                             isPossibleToDeleteRunnable = true;
                             break;
@@ -179,18 +179,18 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
 
                 if (!isPossibleToDeleteRunnable)
                 {
-                    // improvment: for determenistic result: sort avectValue by aectName
-                    np = new IRunnableRepresentation[tempConHelpList.Count];
-                    tempConHelpList.CopyTo(np, 0);
-                    System.Array.Sort(np, new SortRunnablesByName());
+                    // improvment: for determenistic result: sort runnables by name
+                    sortedRunnables = new IRunnableRepresentation[partitionRunnables.Count];
+                    partitionRunnables.CopyTo(sortedRunnables, 0);
+                    System.Array.Sort(sortedRunnables, new SortRunnablesByName());
 
-                    // choose deleting only sortest aectValue
-                    foreach (IDataAccessConnection connection in np[0].ExplicitReads)
+                    // choose deleting only the reads of the first runnable
+                    foreach (IDataAccessConnection connection in sortedRunnables[0].ExplicitReads)
                     {
                         connection.Active = false;
                     }
 
-                    foreach (IDataAccessConnection connection in np[0].ImplicitReads)
+                    foreach (IDataAccessConnection connection in sortedRunnables[0].ImplicitReads)
                     {
                         connection.Active = false;
                     }

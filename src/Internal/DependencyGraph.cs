@@ -144,7 +144,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                             }
                             else
                             {
-                                samplingTime = this.checkForGCD(samplingTime, timingEventValue.CycleTime);
+                                samplingTime = this.GreatestCommonDivisor(samplingTime, timingEventValue.CycleTime);
                             }
 
                             timingEvent = true;
@@ -246,7 +246,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
             this.constraints.Clear();
         }
 
-        private double checkForGCD(double sampleTime1, double sampleTime2)
+        private double GreatestCommonDivisor(double sampleTime1, double sampleTime2)
         {
             decimal gcd;
             decimal remainder;
@@ -274,7 +274,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
 
         private void GetAllInterRunnableAccesses(System.Collections.Generic.Dictionary<InterRunnableVariableValue, LinkedList<RunnableValueDataAccessIR>> interRunnableAccessMap)
         {
-            InterRunnableVariableValue interRnBaseElement;
+            InterRunnableVariableValue interRunnableVariable;
             LinkedList<RunnableValueDataAccessIR> dataAccessList;
             RunnableValueDataAccessIR accessIR;
             foreach (RunnableRepresentation runnableRepresentation in this.runnableValues)
@@ -282,21 +282,21 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                 RunnableValue runnableValue = runnableRepresentation.RunnableValue;
                 foreach (UsedInterRunnableVariableDetailValue usedIrvDetail in runnableValue.UsedInterRunnableVariablesDetail)
                 {
-                    interRnBaseElement = usedIrvDetail.AssociatedVariable;
-                    if (interRnBaseElement == null)
+                    interRunnableVariable = usedIrvDetail.AssociatedVariable;
+                    if (interRunnableVariable == null)
                     {
                         MessageWrapper.Submit(new IrvReferenceInvalidErrorMessage(runnableValue));
                         throw new OSBuilderException(Resources.IRVErrorMessage + runnableValue.Name);
                     }
 
-                    if (!interRunnableAccessMap.ContainsKey(interRnBaseElement))
+                    if (!interRunnableAccessMap.ContainsKey(interRunnableVariable))
                     {
                         dataAccessList = new LinkedList<RunnableValueDataAccessIR>();
-                        interRunnableAccessMap[interRnBaseElement] = dataAccessList;
+                        interRunnableAccessMap[interRunnableVariable] = dataAccessList;
                     }
 
                     accessIR = new RunnableValueDataAccessIR(runnableRepresentation, usedIrvDetail);
-                    interRunnableAccessMap[interRnBaseElement].AddLast(accessIR);
+                    interRunnableAccessMap[interRunnableVariable].AddLast(accessIR);
                 }
             }
         }
