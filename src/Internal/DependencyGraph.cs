@@ -132,7 +132,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                     this.runnableToRepr[runnableValue] = representation;
                     foreach (var triggerEvent in runnableValue.TriggerEvents.AliveTargets)
                     {
-                        var runnableValueTrigger = (RteEventValue)(object)triggerEvent;
+                        var runnableValueTrigger = (RteEventValue)triggerEvent;
 
                         if (runnableValueTrigger is TimingEventValue)
                         {
@@ -362,7 +362,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                     if (interfaceElementValueMap.TryGetValue(runnableRepresentation.AtomicSoftwareComponent, out interfaceElementValues))
                     {
                         interfaceElementValue = null;
-                        interfaceElementValue = interfaceElementValues.FirstOrDefault(candidate => (object)interfaceElement == (object)candidate);
+                        interfaceElementValue = interfaceElementValues.FirstOrDefault(candidate => interfaceElement == candidate);
                         if (interfaceElementValue != null)
                         {
                             dataAccessList = null;
@@ -516,7 +516,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
 
                 foreach (var rteEvent in runnableValue.TriggerEvents.AliveTargets)
                 {
-                    var runnableTrigger = (RteEventValue)(object)rteEvent;
+                    var runnableTrigger = (RteEventValue)rteEvent;
                     asEvent = runnableTrigger as OperationInvokedEventValue;
                     if (asEvent != null)
                     {

@@ -520,7 +520,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
         private static ISwComponentInstance GetSwcInstance(AtomicSoftwareComponentValue swc, IRte rteConfiguration)
         {
             return rteConfiguration
-                .SwComponentInstance.Cast<ISwComponentInstance>()
+                .SwComponentInstance
                 .FirstOrDefault(p => p.SoftwareComponentInstanceRef == (string)swc.QualifiedName || p.ServiceComponentPrototypeRef == (string)swc.QualifiedName);
         }
 

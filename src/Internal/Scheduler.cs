@@ -216,7 +216,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
             TimingEventValue tempTimer;
             foreach (ObjectReference trigger in runnable.RunnableValue.TriggerEvents)
             {
-                if (!(bool)trigger.TryTargetAs<TimingEventValue>(out tempTimer))
+                if (!trigger.TryTargetAs<TimingEventValue>(out tempTimer))
                 {
                     triggeredByTimer = false;
                     break;

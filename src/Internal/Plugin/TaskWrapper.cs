@@ -213,7 +213,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
 
         internal void SetTaskType(TaskType taskType, IRte rteConfig)
         {
-            PropertyInfo p = (rteConfig as object).GetType().GetProperty("RteOsInteraction");
+            PropertyInfo p = rteConfig.GetType().GetProperty("RteOsInteraction");
 
             if (p != null)
             {
@@ -249,7 +249,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
 
         internal void SetSampleTime(double sampleTime, IRte rteConfig)
         {
-            PropertyInfo p = (rteConfig as object).GetType().GetProperty("RteOsInteraction");
+            PropertyInfo p = rteConfig.GetType().GetProperty("RteOsInteraction");
 
             if (p != null)
             {
