@@ -268,8 +268,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
                 gcd = temp;
             }
 
-            var res = decimal.ToDouble(gcd);
-            return res;
+            return decimal.ToDouble(gcd);
         }
 
         private void GetAllInterRunnableAccesses(System.Collections.Generic.Dictionary<InterRunnableVariableValue, LinkedList<RunnableValueDataAccessIR>> interRunnableAccessMap)
@@ -361,11 +360,9 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
 
                     if (interfaceElementValueMap.TryGetValue(runnableRepresentation.AtomicSoftwareComponent, out interfaceElementValues))
                     {
-                        interfaceElementValue = null;
                         interfaceElementValue = interfaceElementValues.FirstOrDefault(candidate => interfaceElement == candidate);
                         if (interfaceElementValue != null)
                         {
-                            dataAccessList = null;
                             if (!dataAccessMap.TryGetValue(interfaceElementValue, out dataAccessList))
                             {
                                 dataAccessList = new LinkedList<RunnableValueDataAccess>();
@@ -496,7 +493,6 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
 
                         if (associatedServer != null)
                         {
-                            runnableList = null;
                             if (operationAccessMap.ContainsKey(associatedServer))
                             {
                                 runnableList = operationAccessMap[associatedServer];
@@ -547,7 +543,6 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
 
                             if (associatedServer != null)
                             {
-                                runnableList = null;
                                 if (operationAccessMap.ContainsKey(associatedServer))
                                 {
                                     runnableList = operationAccessMap[associatedServer];

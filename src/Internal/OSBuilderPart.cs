@@ -75,8 +75,6 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
         /// </summary>
         internal void Init()
         {
-            // reference acquired parts for easier accessibility later on
-            IBarKeeper barKeeper = this.rpBarKeeper;
         }
 
         /// <summary>

@@ -156,7 +156,6 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
     private string CreateTaskName(double samplingTime)
       {
       string taskName = null;
-      string unit = null;
 
       //from the sample time, find the biggest unit in which the sample time can be expressed without floating point
       decimal decSampleTime = new decimal(samplingTime);
@@ -185,8 +184,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
         // try to get the unit from the units array
         try
           {
-          unit = units[unitPower];
-          taskName += unit;
+          taskName += units[unitPower];
           }
         catch (IndexOutOfRangeException)
           {
@@ -202,8 +200,6 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal
 
     public void CreateTasks(IDependencyGraph graph, OsWrapper osWrapper, IRte rteConfig)
       {
-      IEcuConfiguration ecuConfig = graph.EcuConfiguration;
-
       // create the task via OS wrapper
       foreach (IRunnableRepresentation run in graph.RunnableValues)
         {

@@ -288,16 +288,14 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
         var gcd = timeValueInNs.Aggregate(GreatestCommonDivisor);
         tickDuration = gcd*0.000000001m;
 
-        uint i = 0;
         for (int j = 0; j < timeValues.Count(); j++)
         {
-          var timeValueInTickDurations = timeValueInNs[i] / gcd;
+          var timeValueInTickDurations = timeValueInNs[j] / gcd;
           if (timeValueInTickDurations > uint.MaxValue)
           {
             throw new OSBuilderException("Cycle time in counter steps exceeds maximum value!");
           }
           timeValuesInTickDurations[j] = (uint)timeValueInTickDurations;
-          i++;
         }
       }
       else

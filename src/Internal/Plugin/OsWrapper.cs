@@ -332,8 +332,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
       {
         try
         {
-          String postfix = suffix[i];
-          alarmName += postfix;
+          alarmName += suffix[i];
         }
         catch(IndexOutOfRangeException)
         {
