@@ -308,7 +308,7 @@ namespace torneTec.SystemDesk.Components.OSBuilder.Internal.Plugin
       int i;
 
       //Get an integer presentation of the sample time in s, ms, microseconds or ns
-      for(i = 0; i < 4; i++)
+      for(i = 0; i < suffix.Length; i++)
       {
         decimal integer = decimal.Truncate(curTime);
 
